@@ -1,0 +1,34 @@
+using System;
+using System.Runtime.CompilerServices;
+using Maps.Common.Services;
+using Maps.Common.Services.Logging;
+
+namespace ImagePyramid.Service.Properties
+{
+    static class Log
+    {
+        static ILoggingService loggingService
+        {
+            get
+            {
+                var proxy  = MapsServices.GetService<ILoggingService>();
+                return proxy;
+            }
+        }
+        
+        public static void Info(string logMessage)
+        {
+            loggingService.LogInfo(logMessage, Originator.Internal);
+        }
+
+        public static void Warning(string logMessage)
+        {
+            loggingService.LogWarning(logMessage, Originator.Internal);
+        }
+
+        public static void Error(string logMessage, Exception? exception = null)
+        {
+            loggingService.LogError(logMessage, Originator.Internal, exception);
+        }
+    }
+}
