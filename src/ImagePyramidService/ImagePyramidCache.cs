@@ -3,9 +3,7 @@ using Maps.Common.Pyramid;
 using System.Drawing;
 using System.Globalization;
 using SizeL = Rendario.Types.SizeLength;
-using PointL = Rendario.Types.PointLength;
 using ImagePyramid.Service.Properties;
-using Maps.Common.Various;
 using Microsoft.Extensions.Logging;
 
 namespace Rendario.PyramidService.Service

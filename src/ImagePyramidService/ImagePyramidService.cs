@@ -11,12 +11,10 @@ using System.Drawing.Imaging;
 using Maps.Common.Pyramid;
 using System.Runtime.ExceptionServices;
 using ImagePyramid.Service.Properties;
-using Maps.Common.Utils;
 using SizeL = Rendario.Types.SizeLength;
-using PointL = Rendario.Types.PointLength;
 using Microsoft.Extensions.Logging;
-using Maps.Common.Various;
 using Microsoft.Extensions.DependencyInjection;
+using Maps.Common.Services.Logging;
 using Maps.LoggingService.Loggers;
 
 namespace Rendario.PyramidService.Service

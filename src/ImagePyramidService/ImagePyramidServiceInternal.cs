@@ -4,7 +4,6 @@ using System.ServiceModel;
 using Maps.Common.Pyramid;
 using ImagePyramid.Service.Properties;
 using Microsoft.Extensions.Logging;
-using Maps.Common.Various;
 using Rendario.PyramidService.Service.Configuration;
 
 namespace Rendario.PyramidService.Service

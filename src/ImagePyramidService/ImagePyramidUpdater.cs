@@ -2,8 +2,6 @@ using Rendario.PyramidService.Types;
 using Maps.Common.Pyramid;
 using System.Drawing;
 using SizeL = Rendario.Types.SizeLength;
-using PointL = Rendario.Types.PointLength;
-using Maps.Common.Utils;
 
 namespace Rendario.PyramidService.Service
 {
@@ -14,6 +12,7 @@ namespace Rendario.PyramidService.Service
         public ImagePyramidUpdater(ImagePyramidCache pyramidCache)
         {
             this.imagePyramidCache = pyramidCache;
+            this.imagePyramidCache.ImagePyramidChanged += cache_ImagePyramidChanged;
         }
 
         private void cache_ImagePyramidChanged(object? sender, ImagePyramidChangedEventArgs e)

@@ -1,0 +1,7 @@
+namespace Rendario.PyramidService.Service.Configuration
+{
+    public class DebugConfiguration
+    {
+        public bool DebugPyramids { get; set; }
+    }
+}
