@@ -183,12 +183,15 @@ namespace Rendario.PyramidService.Service
         void imagePyramid_DetailCacheUpdated(object? sender, DetailCacheUpdatedEventArgs e)
         {
             var imagePyramid = (ImagePyramid)sender!;
-            foreach (var pair in pyramids)
+            lock (this.syncObject)
             {
-                if (pair.Value.ImagePyramid == imagePyramid)
+                foreach (var pair in pyramids)
                 {
-                    OnImagePyramidChanged(pair.Key, e.ImageRectangle);
-                    return;
+                    if (pair.Value.ImagePyramid == imagePyramid)
+                    {
+                        OnImagePyramidChanged(pair.Key, e.ImageRectangle);
+                        return;
+                    }
                 }
             }
         }
