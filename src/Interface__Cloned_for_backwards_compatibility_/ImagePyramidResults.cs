@@ -19,7 +19,7 @@ namespace Rendario.PyramidService.Interfaces
                 if (exceptionData == null)
                     return null;
                 using var stream = new MemoryStream(exceptionData);
-                return (Exception)new BinaryFormatter().Deserialize(stream);
+                return (Exception)new BinaryFormatter { Binder = new ExceptionBinder() }.Deserialize(stream);
             }
             set
             {
@@ -31,6 +31,20 @@ namespace Rendario.PyramidService.Interfaces
                 using var stream = new MemoryStream();
                 new BinaryFormatter().Serialize(stream, value);
                 exceptionData = stream.ToArray();
+            }
+        }
+
+        // The bytes come from the peer, so only exception types, and the dictionary of their Data, are read back.
+        private sealed class ExceptionBinder : SerializationBinder
+        {
+            private static readonly Type dataType = new Exception().Data.GetType();
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = Type.GetType(typeName + ", " + assemblyName);
+                if (type == null || type != dataType && type.DeclaringType != dataType && !typeof(Exception).IsAssignableFrom(type))
+                    throw new SerializationException("Not an exception type: " + typeName);
+                return type;
             }
         }
     }
