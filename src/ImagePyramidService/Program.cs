@@ -35,7 +35,7 @@ namespace Rendario.PyramidService.Service
             service.Exiting += (sender, e) => exiting.Set();
 
             var serviceHost = new ServiceHost(service);
-            serviceHost.AddServiceEndpoint(typeof(IImagePyramidService), new NetTcpBinding(SecurityMode.None),
+            serviceHost.AddServiceEndpoint(typeof(IImagePyramidService), new NetTcpBinding(),
                 $"net.tcp://{configuration["Host"]}:{configuration["Port"]}/ImagePyramidService");
             serviceHost.Open();
             service.Init();

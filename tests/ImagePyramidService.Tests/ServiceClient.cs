@@ -34,7 +34,7 @@ namespace ImagePyramidService.Tests
             listener.Stop();
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ImagePyramidService.exe");
             Process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --Port {port} --LogFolder \"{Folder}\"") { UseShellExecute = false });
-            factory = new DuplexChannelFactory<IImagePyramidService>(new InstanceContext(this), new NetTcpBinding(SecurityMode.None),
+            factory = new DuplexChannelFactory<IImagePyramidService>(new InstanceContext(this), new NetTcpBinding(),
                 $"net.tcp://localhost:{port}/ImagePyramidService");
             for (int attempt = 0; ; attempt++)
             {
