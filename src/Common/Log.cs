@@ -11,8 +11,7 @@ namespace ImagePyramid.Service.Properties
         {
             get
             {
-                var proxy  = MapsServices.GetService<ILoggingService>();
-                return proxy;
+                return MapsServices.GetService<ILoggingService>();
             }
         }
         

@@ -68,8 +68,7 @@ namespace Rendario.PyramidService.Service
 
                 // Parameters to be read from definition files, not from the asset which defines the project
                 // So values form the parameter definition file are used instead of hardcoded ones.
-                ImagePyramid.PyramidParameters? param = null;
-                param = GetPyramidParameters(pyramidLocation);
+                ImagePyramid.PyramidParameters? param = GetPyramidParameters(pyramidLocation);
 
                 // Default hard coded values
                 string fileNameTemplate;
@@ -206,7 +205,7 @@ namespace Rendario.PyramidService.Service
         {
             lock (this.syncObject)
             {
-                if (pyramids.TryGetValue(sourceData.Guid, out PyramidRecord? pyramid) == true)
+                if (pyramids.TryGetValue(sourceData.Guid, out PyramidRecord? pyramid))
                     return pyramid.ImagePyramid;
 
                 // We do not have a image pyramid for this image -> create one.
