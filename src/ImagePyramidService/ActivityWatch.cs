@@ -21,7 +21,7 @@ namespace Rendario.PyramidService.Service
             this.virtualBytesLimit = virtualBytesLimit;
             inactivityTimer = new System.Timers.Timer(TimeSpan.FromSeconds(inactivityTimeSec).TotalMilliseconds);
             inactivityTimer.AutoReset = false;
-            inactivityTimer.Elapsed += new ElapsedEventHandler(inactivityTimer_Elapsed);           
+            inactivityTimer.Elapsed += inactivityTimer_Elapsed;
         }
 
         void inactivityTimer_Elapsed(object? sender, ElapsedEventArgs e)
@@ -88,7 +88,7 @@ namespace Rendario.PyramidService.Service
 
         public void CheckVirtualBytes()
         {
-            if (System.Diagnostics.Process.GetCurrentProcess().PeakWorkingSet64 >= virtualBytesLimit)
+            if (Process.GetCurrentProcess().PeakWorkingSet64 >= virtualBytesLimit)
                 OnVirtualBytesLimitReached();
         }
 
@@ -132,7 +132,7 @@ namespace Rendario.PyramidService.Service
             if (disposing)
             {
                 if (inactivityTimer != null)
-                    inactivityTimer.Elapsed -= new ElapsedEventHandler(inactivityTimer_Elapsed);
+                    inactivityTimer.Elapsed -= inactivityTimer_Elapsed;
                 inactivityTimer?.Dispose();
                 inactivityTimer = null;
             }

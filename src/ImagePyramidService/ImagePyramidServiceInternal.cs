@@ -1,3 +1,4 @@
+using Rendario.PyramidService.Interfaces;
 using Rendario.PyramidService.Types;
 using System.Diagnostics;
 using System.ServiceModel;
@@ -13,7 +14,7 @@ namespace Rendario.PyramidService.Service
         private readonly ILogger<ImagePyramidServiceInternal> logger;
         private readonly bool debugPyramids;
         internal ActivityWatch ActivityWatch { get; private set; }
-        private Rendario.PyramidService.Interfaces.IImagePyramidServiceCallBack? callback;
+        private IImagePyramidServiceCallBack? callback;
         private ImagePyramidUpdater ImagePyramidUpdater { get; set; }
 
         public ImagePyramidServiceInternal(ImagePyramidUpdater pyramidUpdater, DebugConfiguration debugConf, ILogger<ImagePyramidServiceInternal> logger)
@@ -45,7 +46,7 @@ namespace Rendario.PyramidService.Service
             if (debugPyramids && !Debugger.IsAttached)
                 Debugger.Break();
 
-            var results = new Interfaces.ImagePyramidResults();
+            var results = new ImagePyramidResults();
 
             try
             {
@@ -81,7 +82,7 @@ namespace Rendario.PyramidService.Service
 
         internal void ResizeImagePyramid_Internal(ImagePyramidResizeOptions options)
         {
-            var results = new Interfaces.ImagePyramidResults();
+            var results = new ImagePyramidResults();
 
             try
             {
@@ -131,7 +132,7 @@ namespace Rendario.PyramidService.Service
             if (!ActivityWatch.OperationStarted())
                 throw new InvalidOperationException("Cannot process, the service is probably closing");
 
-            callback = OperationContext.Current.GetCallbackChannel<Interfaces.IImagePyramidServiceCallBack>();
+            callback = OperationContext.Current.GetCallbackChannel<IImagePyramidServiceCallBack>();
 
             try
             {
